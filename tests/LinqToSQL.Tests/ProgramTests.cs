@@ -51,10 +51,13 @@ namespace TestLINQToSQLApp.Tests
             return Run("sqlite3", "northwind.db", sql).Trim();
         }
 
-        // The "There are n products in category c" lines, in the order the jobs print them
+        // The "There are n products in category c" lines, eight a block, in the order the jobs print them:
+        // TestAssociation, TestEagerLazyLoading's three, TestJoin
         public string[] CategoryCounts(int skip)
         {
-            return Output.Where(l => l.StartsWith("There are ") && l.Contains(" products in category ")).Skip(skip).Take(8).ToArray();
+            string[] lines = Output.Where(l => l.StartsWith("There are ") && l.Contains(" products in category ")).ToArray();
+            Assert.Equal(40, lines.Length);
+            return lines.Skip(skip).Take(8).ToArray();
         }
     }
 
