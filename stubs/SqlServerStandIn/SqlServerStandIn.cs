@@ -22,13 +22,12 @@ namespace SqlServerStandIn
     public class StandInConnection : DbConnection
     {
         internal readonly SqliteConnection Inner = new SqliteConnection();
-        private string connectionString;
 
-        // Kept whole, as LINQ to SQL reads MultipleActiveResultSets from it; SQLite ignores that keyword
+        // SQLite keeps it whole, so LINQ to SQL reads MultipleActiveResultSets from it; SQLite ignores that keyword
         public override string ConnectionString
         {
-            get { return connectionString; }
-            set { connectionString = value; Inner.ConnectionString = value; }
+            get { return Inner.ConnectionString; }
+            set { Inner.ConnectionString = value; }
         }
 
         public override string Database
@@ -116,10 +115,16 @@ namespace SqlServerStandIn
         private static readonly Regex ScopeIdentity = new Regex(@"\s*SELECT CONVERT\(\w+,\s*SCOPE_IDENTITY\(\)\)");
 
         private readonly SqliteCommand inner = new SqliteCommand();
+        private string commandText;
         private StandInConnection connection;
         private StandInTransaction transaction;
 
-        public override string CommandText { get; set; }
+        // LINQ to SQL's T-SQL, handed on to SQLite as ToSqlite makes it
+        public override string CommandText
+        {
+            get { return commandText; }
+            set { commandText = value; inner.CommandText = ToSqlite(value); }
+        }
 
         public override int CommandTimeout
         {
@@ -182,19 +187,16 @@ namespace SqlServerStandIn
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-            inner.CommandText = ToSqlite(CommandText);
             return inner.ExecuteReader(behavior);
         }
 
         public override int ExecuteNonQuery()
         {
-            inner.CommandText = ToSqlite(CommandText);
             return inner.ExecuteNonQuery();
         }
 
         public override object ExecuteScalar()
         {
-            inner.CommandText = ToSqlite(CommandText);
             return inner.ExecuteScalar();
         }
 
