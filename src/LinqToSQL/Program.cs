@@ -509,7 +509,7 @@ namespace TestLINQToSQLApp
             // or use SqlCommand to stay in the same transaction.
             // Proper disposing
 
-            String connstring = "Server=localhost;initial cataLog=Northwind;user=sa;pwd=";
+            String connstring = "Server=localhost;initial catalog=Northwind;user=sa;pwd=";
             SqlConnection connection = null;
             SqlCommand cmd = null;
             try
